@@ -25,7 +25,7 @@ namespace WelbeNo{
   [DllImport("Mmdevapi.dll")]
   static extern int ActivateAudioInterfaceAsync([MarshalAs(UnmanagedType.LPWStr)]string path,ref Guid iid,IntPtr parameters,IActivateAudioInterfaceCompletionHandler handler,out IActivateAudioInterfaceAsyncOperation op);
   public static void Run(int pid,CancellationToken token,Action started,Action<byte[]> data){
-   var p=Marshal.AllocHGlobal(40);var done=new Completion();IAudioClient running=null;
+   var p=Marshal.AllocHGlobal(40);var done=new Completion();IAudioClient running=null;var ready=new AutoResetEvent(false);
    try{
     // PROPVARIANT VT_BLOB {12, p+24}; blob: process loopback, pid, include its tree
     Marshal.WriteInt64(p,0,65);Marshal.WriteInt64(p,8,12);Marshal.WriteIntPtr(p,IntPtr.Size==8?16:12,p+24);Marshal.WriteInt32(p,24,1);Marshal.WriteInt32(p,28,pid);Marshal.WriteInt32(p,32,0);
@@ -34,16 +34,14 @@ namespace WelbeNo{
     int hr;object activated;op.GetActivateResult(out hr,out activated);Marshal.ThrowExceptionForHR(hr);var client=(IAudioClient)activated;
     var format=new WaveFormat{tag=3,channels=2,rate=48000,bytesPerSecond=384000,align=8,bits=32};
     client.Initialize(0,0x80060000,200000,0,ref format,IntPtr.Zero);// shared; loopback | event callback | auto-convert PCM
-    using(var ready=new AutoResetEvent(false)){
-     client.SetEventHandle(ready.SafeWaitHandle.DangerousGetHandle());iid=typeof(IAudioCaptureClient).GUID;var capture=client.GetService(ref iid);
-     client.Start();running=client;started();
-     while(true){
-      WaitHandle.WaitAny(new[]{ready,token.WaitHandle},10);token.ThrowIfCancellationRequested();
-      while(!token.IsCancellationRequested&&capture.GetNextPacketSize()>0){IntPtr d;int frames,flags;long position,qpc;capture.GetBuffer(out d,out frames,out flags,out position,out qpc);
-       var b=new byte[frames*8];if((flags&2)==0)Marshal.Copy(d,b,0,b.Length);capture.ReleaseBuffer(frames);data(b);}
-     }
+    client.SetEventHandle(ready.SafeWaitHandle.DangerousGetHandle());iid=typeof(IAudioCaptureClient).GUID;var capture=client.GetService(ref iid);
+    client.Start();running=client;started();
+    while(true){
+     WaitHandle.WaitAny(new[]{ready,token.WaitHandle},10);token.ThrowIfCancellationRequested();
+     while(!token.IsCancellationRequested&&capture.GetNextPacketSize()>0){IntPtr d;int frames,flags;long position,qpc;capture.GetBuffer(out d,out frames,out flags,out position,out qpc);
+      var b=new byte[frames*8];if((flags&2)==0)Marshal.Copy(d,b,0,b.Length);capture.ReleaseBuffer(frames);data(b);}
     }
-   }finally{if(running!=null)running.Stop();Marshal.FreeHGlobal(p);}
+   }finally{if(running!=null)running.Stop();ready.Dispose();Marshal.FreeHGlobal(p);}
   }
  }
 }
