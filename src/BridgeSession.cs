@@ -62,9 +62,9 @@ namespace WelbeNo{
    SendJson(new{type="apps",apps=list});status("Uygulama listesi gönderildi · "+origin);
   }
   bool Handshake(){
-   var line=new List<byte>();
-   while(line.Count<16384){int b=stream.ReadByte();if(b<0)return false;line.Add((byte)b);int n=line.Count;if(n>=4&&line[n-4]=='\r'&&line[n-3]=='\n'&&line[n-2]=='\r'&&line[n-1]=='\n')break;}
-   var lines=Encoding.ASCII.GetString(line.ToArray()).Split(new[]{"\r\n"},StringSplitOptions.None);var h=new Dictionary<string,string>(StringComparer.OrdinalIgnoreCase);
+   var head=new List<byte>();
+   while(head.Count<16384){int b=stream.ReadByte();if(b<0)return false;head.Add((byte)b);int n=head.Count;if(n>=4&&head[n-4]=='\r'&&head[n-3]=='\n'&&head[n-2]=='\r'&&head[n-1]=='\n')break;}
+   var lines=Encoding.ASCII.GetString(head.ToArray()).Split(new[]{"\r\n"},StringSplitOptions.None);var h=new Dictionary<string,string>(StringComparer.OrdinalIgnoreCase);
    for(int i=1;i<lines.Length;i++){int c=lines[i].IndexOf(':');if(c>0)h[lines[i].Substring(0,c).Trim()]=lines[i].Substring(c+1).Trim();}
    Uri uri;string key;
    if(lines[0]!="GET /audio HTTP/1.1"||!h.ContainsKey("Host")||h["Host"]!=client.Client.LocalEndPoint.ToString()||!h.ContainsKey("Origin")||!Uri.TryCreate(h["Origin"],UriKind.Absolute,out uri)||((uri.Scheme!="https"&&(uri.Scheme!="http"||!uri.IsLoopback))||uri.UserInfo!=""||uri.AbsolutePath!="/"||uri.Query!=""||uri.Fragment!=""||!h.ContainsKey("Upgrade")||!h["Upgrade"].Equals("websocket",StringComparison.OrdinalIgnoreCase)||!h.ContainsKey("Connection")||h["Connection"].IndexOf("Upgrade",StringComparison.OrdinalIgnoreCase)<0||!h.ContainsKey("Sec-WebSocket-Version")||h["Sec-WebSocket-Version"]!="13"||!h.TryGetValue("Sec-WebSocket-Key",out key))){Reject();return false;}
