@@ -39,7 +39,7 @@ namespace WelbeNo{
     while(true){
      WaitHandle.WaitAny(new[]{ready,token.WaitHandle},10);token.ThrowIfCancellationRequested();
      while(!token.IsCancellationRequested&&capture.GetNextPacketSize()>0){IntPtr d;int frames,flags;long position,qpc;capture.GetBuffer(out d,out frames,out flags,out position,out qpc);
-      var b=new byte[frames*8];if((flags&2)==0)Marshal.Copy(d,b,0,b.Length);capture.ReleaseBuffer(frames);data(b);}
+      var b=new byte[frames*format.align];if((flags&2)==0)Marshal.Copy(d,b,0,b.Length);capture.ReleaseBuffer(frames);data(b);}
     }
    }finally{if(running!=null)running.Stop();ready.Dispose();Marshal.FreeHGlobal(p);}
   }
