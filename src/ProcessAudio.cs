@@ -1,24 +1,24 @@
 using System;
 using System.Runtime.InteropServices;
 using System.Threading;
+using static System.Runtime.InteropServices.ComInterfaceType;
 namespace WelbeNo{
  // Windows' process-loopback capture: the audio of pid's process tree, float 48 kHz stereo.
  static class ProcessAudio{
-  const ComInterfaceType IUnknownOnly=ComInterfaceType.InterfaceIsIUnknown;
-  [ComImport,Guid("41D949AB-9862-444A-80F6-C261334DA5EB"),InterfaceType(IUnknownOnly)]
+  [ComImport,Guid("41D949AB-9862-444A-80F6-C261334DA5EB"),InterfaceType(InterfaceIsIUnknown)]
   interface IActivateAudioInterfaceCompletionHandler{void ActivateCompleted(IActivateAudioInterfaceAsyncOperation op);}
-  [ComImport,Guid("94EA2B94-E9CC-49E0-C0FF-EE64CA8F5B90"),InterfaceType(IUnknownOnly)]
+  [ComImport,Guid("94EA2B94-E9CC-49E0-C0FF-EE64CA8F5B90"),InterfaceType(InterfaceIsIUnknown)]
   interface IAgileObject{}
-  [ComImport,Guid("72A22D78-CDE4-431D-B8CC-843A71199B6D"),InterfaceType(IUnknownOnly)]
+  [ComImport,Guid("72A22D78-CDE4-431D-B8CC-843A71199B6D"),InterfaceType(InterfaceIsIUnknown)]
   interface IActivateAudioInterfaceAsyncOperation{void GetActivateResult(out int hr,[MarshalAs(UnmanagedType.IUnknown)]out object client);}
-  [ComImport,Guid("1CB9AD4C-DBFA-4C32-B178-C2F568A703B2"),InterfaceType(IUnknownOnly)]
+  [ComImport,Guid("1CB9AD4C-DBFA-4C32-B178-C2F568A703B2"),InterfaceType(InterfaceIsIUnknown)]
   interface IAudioClient{
    void Initialize(int shareMode,uint flags,long duration,long periodicity,ref WaveFormat format,IntPtr session);
    void GetBufferSize();void GetStreamLatency();void GetCurrentPadding();void IsFormatSupported();void GetMixFormat();void GetDevicePeriod();// not called
    void Start();void Stop();void Reset();void SetEventHandle(IntPtr handle);
    IAudioCaptureClient GetService(ref Guid iid);
   }
-  [ComImport,Guid("C8ADBD64-E71E-48A0-A4DE-185C395CD317"),InterfaceType(IUnknownOnly)]
+  [ComImport,Guid("C8ADBD64-E71E-48A0-A4DE-185C395CD317"),InterfaceType(InterfaceIsIUnknown)]
   interface IAudioCaptureClient{void GetBuffer(out IntPtr data,out int frames,out int flags,out long position,out long qpc);void ReleaseBuffer(int frames);int GetNextPacketSize();}
   struct WaveFormat{public short tag,channels;public int rate,bytesPerSecond;public short align,bits,size;}
   sealed class Completion:IActivateAudioInterfaceCompletionHandler,IAgileObject{public readonly ManualResetEvent Done=new ManualResetEvent(false);public void ActivateCompleted(IActivateAudioInterfaceAsyncOperation op){Done.Set();}}
